@@ -5,7 +5,6 @@
  *
  * One member: GetPrivateProfileString, which reads a value from an INI file.
  */
-#define _GNU_SOURCE
 #include <ctype.h>
 #include <stdio.h>
 #include <stdlib.h>
