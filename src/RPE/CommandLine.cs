@@ -136,8 +136,9 @@ namespace RPE
 
         /// <summary>
         /// Surrounding quotes are trimmed from every token. A token starting with "/" selects an
-        /// option. Following tokens fill that option's parameters in order, and once they are full,
-        /// later tokens go to the global option's parameters.
+        /// option, unless the selected option's parameters are not yet full. Following tokens fill
+        /// that option's parameters in order, and once they are full, later tokens go to the global
+        /// option's parameters.
         /// </summary>
         void internalParseAll(string[] args)
         {
@@ -149,8 +150,9 @@ namespace RPE
             // {"a b"} does not distinguish between single {"a} and the above
             foreach (var t in args.Select(s => s.Trim('\"')))
             {
-                // Treat "/" as a leading option name for identifying the parameter name
-                if (t.FirstOrDefault() == '/')
+                // Treat "/" as a leading option name for identifying the parameter name, unless the
+                // selected option still waits for a parameter (a password may start with "/")
+                if (t.FirstOrDefault() == '/' && (selectedName == globalOptionName || selectedParams >= GetOption(selectedName).Params.Count()))
                 {
                     selectedName = t.TrimStart('/');
                     selectedParams = 0;
