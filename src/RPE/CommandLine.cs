@@ -300,12 +300,12 @@ namespace RPE
         internal void AddOptionParam(string optName, string paramName, string helpMessage = "")
         {
             // Parameters can only be added to an option
-            var param = data[optName];
+            var option = data[optName];
 
-            CommandData option = new CommandData();
-            option.Name = paramName;
-            option.HelpMessage = helpMessage;
-            param.Params.Add(option);
+            CommandData param = new CommandData();
+            param.Name = paramName;
+            param.HelpMessage = helpMessage;
+            option.Params.Add(param);
         }
 
         internal void AddExample(string message)
