@@ -32,10 +32,10 @@ namespace RPE
         internal static bool CheckDLL()
         {
             string assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string dir1 = Path.Combine(assemblyDir, "RFP.dll");
-            string dir2 = Path.Combine(assemblyDir, "PackageFiles/RFP.dll");
+            string dllPath1 = Path.Combine(assemblyDir, "RFP.dll");
+            string dllPath2 = Path.Combine(assemblyDir, "PackageFiles/RFP.dll");
 
-            if (!File.Exists(dir1) && !File.Exists(dir2))
+            if (!File.Exists(dllPath1) && !File.Exists(dllPath2))
             {
                 return false;
             }
